@@ -228,10 +228,9 @@ namespace WELSAVAN.Core.API.Services
                     throw new Exception("Unable to download the file");
                 }
 
-                // The JSON result must expose a public property named "columns". Otherwise
-                // GetProperty returns null, the call throws, and the catch turns that into the
-                // error message.
-                var columnas = resultado.GetType().GetProperty("columns").GetValue(resultado, null);
+                // The JSON result must have a member named "columns". Otherwise GetProperty
+                // throws, and the catch turns that into the error message.
+                var columnas = ((System.Text.Json.JsonElement)resultado).GetProperty("columns");
                 
                 using (XLWorkbook workbook = new XLWorkbook())
                 {

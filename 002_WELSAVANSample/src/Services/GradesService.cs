@@ -870,7 +870,7 @@ public class GradesService : IGradesService
         return Task.FromResult(deletedCount);
     }
     
-    public Task<(byte[] fileBytes, string fileName)?> GetDemoFileAsync()
+    public Task<(byte[] FileContent, string FileName)?> GetDemoFileAsync()
     {
         try
         {
