@@ -313,7 +313,7 @@ namespace QuestPDF.Elements
         }
     }
 
-    internal class TableCell : Slot
+    internal class TableCell : Slot, QuestPDF.Fluent.ITableCellContainer
     {
         public uint Row, Column, Span = 1;
     }

@@ -126,23 +126,17 @@ namespace QuestPDF.Fluent
         {
             var cell = new TableCell();
             cells.Add(cell);
-            return new CellContainer(cell);
+            return cell;
         }
     }
 
     public interface ITableCellContainer : IContainer { }
 
-    internal class CellContainer : Slot, ITableCellContainer
-    {
-        public CellContainer(TableCell cell) => Cell = cell;
-        public TableCell Cell { get; }
-    }
-
     public static class TableCellExtensions
     {
-        public static ITableCellContainer Row(this ITableCellContainer cell, uint value) { ((CellContainer)cell).Cell.Row = value; return cell; }
-        public static ITableCellContainer Column(this ITableCellContainer cell, uint value) { ((CellContainer)cell).Cell.Column = value; return cell; }
-        public static ITableCellContainer ColumnSpan(this ITableCellContainer cell, uint value) { ((CellContainer)cell).Cell.Span = value; return cell; }
+        public static ITableCellContainer Row(this ITableCellContainer cell, uint value) { ((TableCell)cell).Row = value; return cell; }
+        public static ITableCellContainer Column(this ITableCellContainer cell, uint value) { ((TableCell)cell).Column = value; return cell; }
+        public static ITableCellContainer ColumnSpan(this ITableCellContainer cell, uint value) { ((TableCell)cell).Span = value; return cell; }
     }
 
     public class TextBlockDescriptor

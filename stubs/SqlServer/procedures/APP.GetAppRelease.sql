@@ -1,0 +1,2 @@
+-- @Id int
+SELECT * FROM AppReleases WHERE Id = @Id;

@@ -1,0 +1,2 @@
+-- @elementName nvarchar(50)
+SELECT COALESCE((SELECT Id FROM Element WHERE Name = @elementName), 0) AS RETURN_VALUE;

@@ -1,0 +1,3 @@
+-- @ProcedureName nvarchar(200)
+SELECT InvalidatedProcedure AS ProcedureName FROM ProcedureInvalidation
+WHERE ProcedureName = lower(replace(replace(@ProcedureName, '[', ''), ']', ''));

@@ -1,0 +1,3 @@
+-- @Text nvarchar(100) = 'hello', @Number int = NULL, @User nvarchar(100) = NULL
+SELECT @Text AS "Text::nvarchar", @Number AS "Number::int", @User AS "UserName::nvarchar";
+SELECT 7 AS RETURN_VALUE;
