@@ -249,7 +249,6 @@ namespace QuestPDF.Elements
     {
         public string Text;
         public bool PageNumber;
-        public TextStyle Style;
     }
 
     internal class TextBlock : Element
