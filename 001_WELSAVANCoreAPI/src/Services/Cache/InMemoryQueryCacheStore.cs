@@ -62,9 +62,10 @@ namespace WELSAVAN.Core.API.Services.Cache
 
             // An entry can also go because the process is short on memory; whoever evicted it, its
             // footprint has to go too. Without this the per-action byte totals would only ever grow.
-            options.RegisterPostEvictionCallback((evictedKey, _, _, _) =>
+            // A replaced entry is not gone: the footprint written below belongs to its successor.
+            options.RegisterPostEvictionCallback((evictedKey, _, reason, _) =>
             {
-                if (evictedKey is string evicted)
+                if (reason != EvictionReason.Replaced && evictedKey is string evicted)
                 {
                     _footprints.TryRemove(evicted, out _);
                 }
