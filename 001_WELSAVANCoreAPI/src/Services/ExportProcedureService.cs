@@ -296,9 +296,9 @@ namespace WELSAVAN.Core.API.Services
 
                     if (tableColumnName != null)
                     {
-                        // The requested spelling is stored, and it is later used both to exclude
+                        // The table's spelling is stored, and it is later used both to exclude
                         // the column from the by-name pass and to look up row values.
-                        included.Add(column.ColumnName);
+                        included.Add(tableColumnName);
                         columnIndex++;
                         worksheet.Cell(1, columnIndex).Value = string.IsNullOrEmpty(column.Caption) ? tableColumnName : column.Caption;
                         worksheet.Cell(1, columnIndex).Style.Font.Bold = true;

@@ -1,0 +1,157 @@
+using System.Net.Http.Headers;
+using ClosedXML.Excel;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
+namespace WELSAVAN.Tests;
+
+[Collection("api")]
+public class FilesImportExportTests
+{
+    private readonly ApiFactory factory;
+
+    public FilesImportExportTests(ApiFactory factory) => this.factory = factory;
+
+    private static ByteArrayContent FileContent(byte[] bytes)
+    {
+        var content = new ByteArrayContent(bytes);
+        content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+        return content;
+    }
+
+    [Fact]
+    public async Task Uploaded_files_are_stored_in_their_folder_served_under_uploads_and_downloaded_by_id()
+    {
+        var client = await factory.SignedIn("operator", "operator123");
+        var folders = await (await client.GetAsync("/Backend/uploadFolders")).Json();
+        Assert.Equal("documents", folders[0].GetProperty("folderName").GetString());
+
+        var form = new MultipartFormDataContent { { FileContent("shift notes"u8.ToArray()), "Files", "notes-1.txt" }, { new StringContent("1"), "FolderId" } };
+        var uploaded = await (await client.PostAsync("/Backend/uploadFiles", form)).Json();
+        var file = uploaded.GetProperty("result")[0];
+        Assert.Equal("documents/notes-1.txt", file.GetProperty("relativePath").GetString());
+        Assert.Equal("shift notes", await client.GetStringAsync(file.GetProperty("filePath").GetString()));
+
+        var id = Convert.ToInt32(factory.Scalar("SELECT Id FROM UploadedFiles WHERE RelativePath = 'documents/notes-1.txt'"));
+        var download = await client.GetAsync($"/Backend/files/{id}/download");
+        Assert.Equal("notes-1.txt", download.Content.Headers.ContentDisposition.FileName);
+        Assert.Equal("shift notes", await download.Content.ReadAsStringAsync());
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/Backend/files/999999/download")).StatusCode);
+        var unknownFolder = new MultipartFormDataContent { { FileContent(new byte[] { 1 }), "Files", "x.bin" }, { new StringContent("42"), "FolderId" } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/Backend/uploadFiles", unknownFolder)).StatusCode);
+    }
+
+    private static byte[] Workbook(params object[][] rows)
+    {
+        using var workbook = new XLWorkbook();
+        var sheet = workbook.Worksheets.Add("Data");
+        for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < rows[r].Length; c++)
+                sheet.Cell(r + 1, c + 1).Value = rows[r][c];
+        using var stream = new MemoryStream();
+        workbook.SaveAs(stream);
+        return stream.ToArray();
+    }
+
+    [Fact]
+    public async Task Import_hands_the_rows_of_the_first_sheet_to_the_procedure()
+    {
+        var client = await factory.SignedIn();
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent("DATA.ImportMeasurements"), "Method" },
+            { FileContent(Workbook(new object[] { "Name", "Value" }, new object[] { "Si", 0.25 }, new object[] { "P", 0.01 })), "FormFiles", "lab.xlsx" }
+        };
+        var response = await client.PostAsync("/Backend/Import", form);
+        var imported = await response.Json();
+        Assert.Equal(2, imported.GetProperty("tables")[0].GetProperty("rows")[0].GetProperty("Imported").GetInt32());
+        Assert.Equal(0.25, Convert.ToDouble(factory.Scalar("SELECT Value FROM Measurements WHERE Name = 'Si' AND ImportedBy = 'admin'")));
+
+        var empty = new MultipartFormDataContent
+        {
+            { new StringContent("DATA.ImportMeasurements"), "Method" },
+            { FileContent(Workbook()), "FormFiles", "empty.xlsx" }
+        };
+        var refused = await client.PostAsync("/Backend/Import", empty);
+        Assert.Contains("has no rows", (await refused.Json()).GetProperty("errorMessage").GetString());
+    }
+
+    [Fact]
+    public async Task Export_returns_the_file_that_the_procedure_fills_from_the_template()
+    {
+        var client = await factory.SignedIn();
+        var response = await client.PostAsJsonAsync("/Backend/Export", new { Method = "REPORT.ExportLines", FileName = "Default.xlsx" });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        using var workbook = new XLWorkbook(await response.Content.ReadAsStreamAsync());
+        Assert.Equal("WELSAVAN report", workbook.Worksheet(1).Cell(1, 1).GetString());
+
+        var outside = await client.PostAsJsonAsync("/Backend/Export", new { Method = "REPORT.ExportLines", FileName = "../appsettings.json" });
+        Assert.Equal("Invalid file name", (await outside.Json()).GetProperty("errorMessage").GetString());
+    }
+
+    [Fact]
+    public async Task ExportExcel_orders_the_sheets_and_columns_and_adds_the_other_result_sets()
+    {
+        var client = await factory.SignedIn();
+        var request = new
+        {
+            Method = "REPORT.GetLineReport",
+            FileName = "lines.xlsx",
+            ShowAllSheets = true,
+            Sheets = new object[]
+            {
+                new { Order = 0, ResultSetIndex = 0, SheetName = "Lines", Columns = new object[] { new { ColumnName = "area", Order = 0 }, new { ColumnName = "name", Caption = "Line", Order = 1 } } },
+                new { Order = 2, ResultSetIndex = 1, ShowAllColumns = true },
+                new { Order = 0, ResultSetIndex = 7 }
+            }
+        };
+        var response = await client.PostAsJsonAsync("/Backend/ExportExcel", request);
+        using var workbook = new XLWorkbook(await response.Content.ReadAsStreamAsync());
+        Assert.Equal(new[] { "Sheet 1", "Lines", "Sheet 3" }, workbook.Worksheets.Select(w => w.Name));
+        var lines = workbook.Worksheet("Lines");
+        Assert.Equal(new[] { "Line", "Area", "" }, new[] { lines.Cell(1, 1).GetString(), lines.Cell(1, 2).GetString(), lines.Cell(1, 3).GetString() });
+        Assert.Equal("Caster 1", lines.Cell(2, 1).GetString());
+        Assert.Equal("Casting", lines.Cell(2, 2).GetString());
+        Assert.Equal("Area", workbook.Worksheet("Sheet 1").Cell(1, 1).GetString());
+        Assert.Equal("admin", workbook.Worksheet("Sheet 3").Cell(2, 1).GetString());
+    }
+
+    [Fact]
+    public async Task ExportExcelJSON_needs_a_columns_member()
+    {
+        var client = await factory.SignedIn();
+        var response = await client.PostAsJsonAsync("/Backend/ExportExcelJSON", new { Method = "PLANT.GetLinesJSON", FileName = "lines-json.xlsx" });
+        using var workbook = new XLWorkbook(await response.Content.ReadAsStreamAsync());
+        Assert.Equal("data", workbook.Worksheet(1).Name);
+
+        var noJson = await client.PostAsJsonAsync("/Backend/ExportExcelJSON", new { Method = "PLANT.GetLines", FileName = "none.xlsx" });
+        Assert.Equal(HttpStatusCode.BadRequest, noJson.StatusCode);
+    }
+
+    [Fact]
+    public async Task Ih_path_answers_the_configured_database_path()
+    {
+        var client = await factory.SignedIn();
+        Assert.Equal("[IH_100020].[dbo]", await client.GetStringAsync("/Backend/ih-path"));
+    }
+
+    [Fact]
+    public async Task GetAndRename_downloads_a_local_address_under_the_new_name()
+    {
+        await using var source = WebApplication.CreateBuilder().Build();
+        source.Urls.Add("http://127.0.0.1:0");
+        source.MapGet("/report.csv", () => Results.Text("a,b\n1,2"));
+        source.MapGet("/missing.csv", () => Results.NotFound());
+        await source.StartAsync();
+
+        var client = factory.CreateClient();
+        var url = Uri.EscapeDataString(source.Urls.First() + "/report.csv");
+        var response = await client.GetAsync($"/files/GetAndRename?url={url}&newFilename=renamed.csv");
+        Assert.Equal("renamed.csv", response.Content.Headers.ContentDisposition.FileName);
+        Assert.Equal("a,b\n1,2", await response.Content.ReadAsStringAsync());
+
+        var missing = await client.GetAsync($"/files/GetAndRename?url={Uri.EscapeDataString(source.Urls.First() + "/missing.csv")}&newFilename=x.csv");
+        Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+    }
+}
