@@ -61,8 +61,11 @@ INSERT INTO FormQuestions VALUES
   (1, 4, 'Header row', '2026-01-05', 'A', '1', '-', 'Overhead Crane 12', NULL, NULL, NULL, NULL, NULL, 'T', '', 'Checked before the first lift', NULL),
   (2, 1, 'Tires and wheels', '2026-01-06', 'B', '2', 'Walk around', 'Golf Cart 7', 'Item', NULL, '1', '0', '0', 'D', '', '', NULL),
   (2, 2, 'Brakes and parking brake', '2026-01-06', 'B', '2', 'Walk around', 'Golf Cart 7', 'Item', NULL, '0', '1', '0', 'D', 'Parking brake slips', '', NULL);
+-- Instance 3 is long enough to need a second page.
+WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 60)
+INSERT INTO FormQuestions SELECT 3, i, 'Girder weld ' || i || ' free of cracks', '2026-01-07', 'C', '3', 'Structure', 'Gantry Crane 4', 'Item', NULL, NULL, NULL, NULL, 'T', '', '', 'OK' FROM n;
 CREATE TABLE FormOptions (FormInstanceId INT, SectionName NVARCHAR(100), OptionText NVARCHAR(50));
-INSERT INTO FormOptions VALUES (1, 'Hoist', 'OK'), (1, 'Hoist', 'NOT OK'), (1, 'Hoist', 'N/A'), (1, 'Controls', 'OK'), (1, 'Controls', 'NOT OK');
+INSERT INTO FormOptions VALUES (1, 'Hoist', 'OK'), (1, 'Hoist', 'NOT OK'), (1, 'Hoist', 'N/A'), (1, 'Controls', 'OK'), (1, 'Controls', 'NOT OK'), (3, 'Structure', 'OK'), (3, 'Structure', 'NOT OK');
 
 -- Grades and their chemistry limits.
 CREATE TABLE Grade (Id INTEGER PRIMARY KEY, Name NVARCHAR(100) UNIQUE, Comments NVARCHAR(500), Enabled BIT);
