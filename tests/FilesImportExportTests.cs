@@ -58,14 +58,17 @@ public class FilesImportExportTests
     public async Task Import_hands_the_rows_of_the_first_sheet_to_the_procedure()
     {
         var client = await factory.SignedIn();
+        // Enough rows for the JSON parameter to span several TDS packets.
+        var rows = new[] { new object[] { "Name", "Value" }, new object[] { "Si", 0.25 } }
+            .Concat(Enumerable.Range(1, 299).Select(i => new object[] { $"Trace element {i}", i / 1000.0 })).ToArray();
         var form = new MultipartFormDataContent
         {
             { new StringContent("DATA.ImportMeasurements"), "Method" },
-            { FileContent(Workbook(new object[] { "Name", "Value" }, new object[] { "Si", 0.25 }, new object[] { "P", 0.01 })), "FormFiles", "lab.xlsx" }
+            { FileContent(Workbook(rows)), "FormFiles", "lab.xlsx" }
         };
         var response = await client.PostAsync("/Backend/Import", form);
         var imported = await response.Json();
-        Assert.Equal(2, imported.GetProperty("tables")[0].GetProperty("rows")[0].GetProperty("Imported").GetInt32());
+        Assert.Equal(300, imported.GetProperty("tables")[0].GetProperty("rows")[0].GetProperty("Imported").GetInt32());
         Assert.Equal(0.25, Convert.ToDouble(factory.Scalar("SELECT Value FROM Measurements WHERE Name = 'Si' AND ImportedBy = 'admin'")));
 
         var empty = new MultipartFormDataContent
