@@ -172,7 +172,7 @@ internal sealed class PayloadReader
                 var timeScale = Byte();
                 var valueLength = Byte();
                 if (valueLength == 0) return null;
-                var timeLength = type == 0x28 ? 0 : type == 0x2B ? valueLength - 5 : valueLength - 3;
+                var timeLength = type == 0x29 ? valueLength : type == 0x2B ? valueLength - 5 : valueLength - 3;
                 var timeBytes = new byte[8];
                 Take(timeLength).CopyTo(timeBytes, 0);
                 var time = TimeSpan.FromTicks((long)(BitConverter.ToUInt64(timeBytes) * Math.Pow(10, 7 - timeScale)));
