@@ -164,12 +164,15 @@ public sealed class Database : IDisposable
 
     public List<ProcedureParameter> GetParameters(string name)
     {
-        var declaration = File.ReadLines(ScriptPath(name)).FirstOrDefault() ?? string.Empty;
-        return ParseDeclaration(declaration.TrimStart('-', ' '));
+        return ParseDeclaration(File.ReadLines(ScriptPath(name)).FirstOrDefault());
     }
 
+    /// <summary>
+    /// The parameters that a script's first line declares.
+    /// </summary>
     private static List<ProcedureParameter> ParseDeclaration(string declaration)
     {
+        declaration = (declaration ?? string.Empty).TrimStart('-', ' ');
         var parameters = new List<ProcedureParameter>();
         foreach (Match match in Regex.Matches(declaration, @"(@\w+)\s+(\w+(?:\s*\([^)]*\))?)(\s*=\s*('(?:[^']|'')*'|[^,\s]+))?(\s+(?:OUTPUT|OUT))?", RegexOptions.IgnoreCase))
         {
@@ -194,8 +197,8 @@ public sealed class Database : IDisposable
     /// </summary>
     public ProcedureResult Execute(string name, Dictionary<string, object> arguments)
     {
-        var path = ScriptPath(name);
-        var declared = GetParameters(name);
+        var script = File.ReadAllText(ScriptPath(name));
+        var declared = ParseDeclaration(script.Split('\n')[0]);
         var values = new Dictionary<string, object>();
         foreach (var argument in arguments)
         {
@@ -214,7 +217,7 @@ public sealed class Database : IDisposable
             values[parameter.Name] = parameter.Type.ToSqlite(parameter.Default);
         }
 
-        return Run(File.ReadAllText(path), values);
+        return Run(script, values);
     }
 
     public ProcedureResult Run(string script, Dictionary<string, object> values)

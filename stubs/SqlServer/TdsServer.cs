@@ -13,7 +13,6 @@ namespace SqlServerStub;
 public sealed class TdsServer : IDisposable
 {
     private const byte PacketSqlBatch = 0x01, PacketRpc = 0x03, PacketReply = 0x04, PacketAttention = 0x06, PacketLogin = 0x10, PacketPrelogin = 0x12;
-    private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
     private readonly TcpListener listener;
     private readonly Database database;
@@ -186,7 +185,7 @@ public sealed class TdsServer : IDisposable
     {
         var writer = new TokenWriter();
         writer.EnvChange(1, database, "master");
-        writer.Byte(0xE3).UShort(3 + Collation.Length).Byte(7).Byte((byte)Collation.Length).Bytes(Collation).Byte(0);
+        writer.Byte(0xE3).UShort(3 + TokenWriter.Collation.Length).Byte(7).Byte((byte)TokenWriter.Collation.Length).Bytes(TokenWriter.Collation).Byte(0);
         var program = "Microsoft SQL Server";
         writer.Byte(0xAD).UShort(1 + 4 + 1 + program.Length * 2 + 4).Byte(1).Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 })
             .BVarchar(program).Bytes(new byte[] { 15, 0, 0x07, 0xD0 });
@@ -220,12 +219,7 @@ public sealed class TdsServer : IDisposable
                 var result = Database.NormalizeName(name).EndsWith("sp_procedure_params_100_managed")
                     ? ProcedureParameters(arguments)
                     : database.Execute(name, arguments);
-                foreach (var set in result.Sets)
-                {
-                    writer.ResultSet(set);
-                    writer.Done(0xFF, 0x0011, 0xC1, set.Rows.Count);
-                }
-
+                writer.ResultSets(result.Sets, 0xFF);
                 writer.Byte(0x79).Int(result.ReturnValue);
                 writer.Done(0xFE, 0, 0xE0, 0);
             }
@@ -246,12 +240,7 @@ public sealed class TdsServer : IDisposable
         var writer = new TokenWriter();
         try
         {
-            foreach (var set in database.Run(reader.Unicode((payload.Length - reader.Position) / 2), new Dictionary<string, object>()).Sets)
-            {
-                writer.ResultSet(set);
-                writer.Done(0xFD, 0x0011, 0xC1, set.Rows.Count);
-            }
-
+            writer.ResultSets(database.Run(reader.Unicode((payload.Length - reader.Position) / 2), new Dictionary<string, object>()).Sets, 0xFD);
             writer.Done(0xFD, 0, 0, 0);
         }
         catch (StubSqlException ex)

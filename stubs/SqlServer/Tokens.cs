@@ -7,7 +7,7 @@ namespace SqlServerStub;
 
 internal sealed class TokenWriter
 {
-    private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+    public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     private static readonly DateTime SqlEpoch = new(1900, 1, 1);
     private readonly MemoryStream stream = new();
 
@@ -37,7 +37,19 @@ internal sealed class TokenWriter
         return Int(50000).Byte(1).Byte(16).USVarchar(message).BVarchar(server).BVarchar(procedure).Int(1);
     }
 
-    public void ResultSet(ResultSet set)
+    /// <summary>
+    /// Each result set, closed by a DONE-family token of its own (DONE in a batch, DONEINPROC in a procedure).
+    /// </summary>
+    public void ResultSets(IEnumerable<ResultSet> sets, byte doneToken)
+    {
+        foreach (var set in sets)
+        {
+            ResultSet(set);
+            Done(doneToken, 0x0011, 0xC1, set.Rows.Count);
+        }
+    }
+
+    private void ResultSet(ResultSet set)
     {
         Byte(0x81).UShort(set.Columns.Count);
         foreach (var (name, type) in set.Columns)
