@@ -60,10 +60,18 @@ namespace QuestPDF.Elements
     /// </summary>
     internal abstract class Wrapper : Element
     {
-        public Slot Inner { get; } = new Slot();
+        public Slot Inner { get; private set; } = new Slot();
         protected Element Child => Inner.Child ?? new Empty();
 
-        protected abstract Wrapper CloneWith(Element child);
+        /// <summary>
+        /// The same decoration around another child.
+        /// </summary>
+        private Wrapper CloneWith(Element child)
+        {
+            var copy = (Wrapper)MemberwiseClone();
+            copy.Inner = new Slot { Child = child, Owner = copy };
+            return copy;
+        }
 
         public override (Element First, Element Remainder) Split(DrawContext context, double width, double height)
         {
@@ -84,13 +92,6 @@ namespace QuestPDF.Elements
     {
         public double Left, Top, Right, Bottom;
 
-        protected override Wrapper CloneWith(Element child)
-        {
-            var copy = new Padding { Left = Left, Top = Top, Right = Right, Bottom = Bottom };
-            copy.Inner.Child = child;
-            return copy;
-        }
-
         protected override double InnerWidth(double width) => Math.Max(0, width - Left - Right);
 
         public override XSize Measure(DrawContext context, double width)
@@ -109,13 +110,6 @@ namespace QuestPDF.Elements
     {
         public double Left, Top, Right, Bottom;
         public string Color = "#000000";
-
-        protected override Wrapper CloneWith(Element child)
-        {
-            var copy = new Border { Left = Left, Top = Top, Right = Right, Bottom = Bottom, Color = Color };
-            copy.Inner.Child = child;
-            return copy;
-        }
 
         public override XSize Measure(DrawContext context, double width) => Child.Measure(context, width);
 
@@ -139,13 +133,6 @@ namespace QuestPDF.Elements
     {
         public string Color;
 
-        protected override Wrapper CloneWith(Element child)
-        {
-            var copy = new Background { Color = Color };
-            copy.Inner.Child = child;
-            return copy;
-        }
-
         public override XSize Measure(DrawContext context, double width) => Child.Measure(context, width);
 
         public override void Draw(DrawContext context, double x, double y, double width, double height)
@@ -164,13 +151,6 @@ namespace QuestPDF.Elements
         public bool? Center;
         public bool Middle;
         public bool Extend;
-
-        protected override Wrapper CloneWith(Element child)
-        {
-            var copy = new Align { Center = Center, Middle = Middle, Extend = Extend };
-            copy.Inner.Child = child;
-            return copy;
-        }
 
         public override XSize Measure(DrawContext context, double width)
         {
