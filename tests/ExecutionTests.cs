@@ -13,10 +13,13 @@ public class ExecutionTests
     private static JsonElement FirstRow(JsonElement response) => response.GetProperty("tables")[0].GetProperty("rows")[0];
 
     [Fact]
-    public async Task Execute_fills_parameters_by_name_keeps_defaults_and_passes_the_user()
+    public async Task Execute_fills_parameters_by_name_keeps_defaults_passes_the_user_and_answers_return_and_output_values()
     {
         var client = await factory.SignedIn();
-        var row = FirstRow(await (await client.Execute("TEST.Echo", ("@NUMBER", 5))).Json());
+        var echoed = await (await client.Execute("TEST.Echo", ("@NUMBER", 5))).Json();
+        Assert.Equal(7, echoed.GetProperty("returnValue").GetInt32());
+        Assert.Equal(5, echoed.GetProperty("outputParameters").GetProperty("Length").GetInt32());
+        var row = FirstRow(echoed);
         Assert.Equal("hello", row.GetProperty("Text").GetString());
         Assert.Equal(5, row.GetProperty("Number").GetInt32());
         Assert.Equal("admin", row.GetProperty("UserName").GetString());

@@ -55,7 +55,7 @@ public class FilesImportExportTests
     }
 
     [Fact]
-    public async Task Import_hands_the_rows_of_the_first_sheet_to_the_procedure()
+    public async Task Import_hands_the_rows_of_the_first_sheet_and_the_form_parameters_to_the_procedure()
     {
         var client = await factory.SignedIn();
         // Enough rows for the JSON parameter to span several TDS packets.
@@ -64,12 +64,15 @@ public class FilesImportExportTests
         var form = new MultipartFormDataContent
         {
             { new StringContent("DATA.ImportMeasurements"), "Method" },
+            { new StringContent("Batch"), "Parameters[0].Name" },
+            { new StringContent("B-731"), "Parameters[0].Value" },
             { FileContent(Workbook(rows)), "FormFiles", "lab.xlsx" }
         };
         var response = await client.PostAsync("/Backend/Import", form);
         var imported = await response.Json();
+        Assert.Equal(300, imported.GetProperty("returnValue").GetInt32());
         Assert.Equal(300, imported.GetProperty("tables")[0].GetProperty("rows")[0].GetProperty("Imported").GetInt32());
-        Assert.Equal(0.25, Convert.ToDouble(factory.Scalar("SELECT Value FROM Measurements WHERE Name = 'Si' AND ImportedBy = 'admin'")));
+        Assert.Equal(0.25, Convert.ToDouble(factory.Scalar("SELECT Value FROM Measurements WHERE Name = 'Si' AND ImportedBy = 'admin' AND Batch = 'B-731'")));
 
         var empty = new MultipartFormDataContent
         {

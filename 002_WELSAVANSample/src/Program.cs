@@ -25,7 +25,9 @@ builder.Services.AddScoped<SpInvalidationService>();
 builder.Services.AddScoped<IGradesService, GradesService>();
 builder.Services.AddHttpClient();
 builder.Services.AddSignalR();
-builder.Services.AddControllers()
+// Execute's and Import's answers hold ReturnValue and ErrorMessage as fields.
+builder.Services.AddControllers(options => options.ModelBinderProviders.Insert(0, new FormTextModelBinder()))
+    .AddJsonOptions(options => options.JsonSerializerOptions.IncludeFields = true)
     .AddApplicationPart(typeof(MES.Framework.API.Controllers.FormsPDFController).Assembly);
 builder.Services.AddOpenApiDocument();
 builder.Services.AddSpaStaticFiles(spa => spa.RootPath = "ClientApp/dist");

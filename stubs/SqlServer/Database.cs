@@ -3,7 +3,8 @@
 // with SQL Server types, e.g. "-- @Id int, @Name nvarchar(100) = NULL". Lines "--IF <condition>",
 // "--ELSE" and "--END" keep or leave out the lines between them by a SQLite condition over the
 // parameters. The script's SELECTs are its result sets, typed from the columns' declared types, from an alias "Name::type", or else
-// from the values. A result set whose only column is RETURN_VALUE sets the return status, and one
+// from the values. A result set whose only column is RETURN_VALUE sets the return status, one
+// whose columns are named after OUTPUT parameters ("@Name") sets their values, and one
 // whose first column is named "_" is not sent. The functions raise_error(message),
 // read_file(path) and write_file(path, blob) are available to the scripts.
 using System.Globalization;
@@ -115,6 +116,7 @@ public sealed class ProcedureResult
 {
     public List<ResultSet> Sets = new();
     public int ReturnValue;
+    public Dictionary<string, (SqlType Type, object Value)> Outputs = new(StringComparer.OrdinalIgnoreCase);
 }
 
 /// <summary>
@@ -217,7 +219,14 @@ public sealed class Database : IDisposable
             values[parameter.Name] = parameter.Type.ToSqlite(parameter.Default);
         }
 
-        return Run(script, values);
+        var result = Run(script, values);
+        foreach (var parameter in declared.Where(p => p.Output))
+        {
+            // An OUTPUT parameter that the script does not set goes back as it came.
+            result.Outputs[parameter.Name] = (parameter.Type, parameter.Type.FromSqlite(result.Outputs.TryGetValue(parameter.Name, out var set) ? set.Value : values[parameter.Name]));
+        }
+
+        return result;
     }
 
     public ProcedureResult Run(string script, Dictionary<string, object> values)
@@ -242,6 +251,10 @@ public sealed class Database : IDisposable
                         if (set.Columns.Count == 1 && set.Columns[0].Name.Equals("RETURN_VALUE", StringComparison.OrdinalIgnoreCase))
                         {
                             result.ReturnValue = set.Rows.Count > 0 && set.Rows[0][0] != null ? Convert.ToInt32(set.Rows[0][0]) : 0;
+                        }
+                        else if (set.Columns.All(c => c.Name.StartsWith('@')))
+                        {
+                            for (var i = 0; i < set.Columns.Count; i++) result.Outputs[set.Columns[i].Name] = (set.Columns[i].Type, set.Rows.Count > 0 ? set.Rows[0][i] : null);
                         }
                         else if (set.Columns[0].Name != "_")
                         {

@@ -2,7 +2,8 @@
 // System.Data.SqlClient open with Encrypt=False. PRELOGIN is answered with encryption not
 // supported, so everything after it stays in clear. RPC requests run the procedure scripts of
 // Database.cs; sys.sp_procedure_params_100_managed, which SqlCommandBuilder.DeriveParameters
-// calls, is answered from a procedure's declared parameters.
+// calls, is answered from a procedure's declared parameters. OUTPUT parameters go back as
+// RETURNVALUE tokens after the return status.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
@@ -205,12 +206,14 @@ public sealed class TdsServer : IDisposable
             var name = nameLength == 0xFFFF ? "#" + reader.UInt16() : reader.Unicode(nameLength);
             reader.UInt16();
             var arguments = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            while (!reader.End && reader.Peek() != 0xFF && reader.Peek() != 0x80)
+            var byReference = new List<(int Ordinal, string Name)>();
+            for (var ordinal = 0; !reader.End && reader.Peek() != 0xFF && reader.Peek() != 0x80; ordinal++)
             {
                 var parameterName = reader.Unicode(reader.Byte());
                 var status = reader.Byte();
                 var value = reader.Value();
                 if ((status & 0x02) == 0) arguments[parameterName] = value;
+                if ((status & 0x01) != 0) byReference.Add((ordinal, parameterName));
             }
 
             if (!reader.End) reader.Byte();
@@ -221,6 +224,11 @@ public sealed class TdsServer : IDisposable
                     : database.Execute(name, arguments);
                 writer.ResultSets(result.Sets, 0xFF);
                 writer.Byte(0x79).Int(result.ReturnValue);
+                foreach (var (ordinal, parameterName) in byReference.Where(p => result.Outputs.ContainsKey(p.Name)))
+                {
+                    var (type, value) = result.Outputs[parameterName];
+                    writer.ReturnValue(ordinal, parameterName, type, value);
+                }
                 writer.Done(0xFE, 0, 0xE0, 0);
             }
             catch (StubSqlException ex)

@@ -38,6 +38,17 @@ internal sealed class TokenWriter
     }
 
     /// <summary>
+    /// The value of an OUTPUT parameter: ordinal and name as the request sent them, status 0x01.
+    /// </summary>
+    public TokenWriter ReturnValue(int ordinal, string name, SqlType type, object value)
+    {
+        Byte(0xAC).UShort(ordinal).BVarchar(name).Byte(0x01).Int(0).UShort(0x0001);
+        TypeInfo(type);
+        Value(type, value);
+        return this;
+    }
+
+    /// <summary>
     /// Each result set, closed by a DONE-family token of its own (DONE in a batch, DONEINPROC in a procedure).
     /// </summary>
     public void ResultSets(IEnumerable<ResultSet> sets, byte doneToken)
