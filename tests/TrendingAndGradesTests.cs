@@ -120,12 +120,18 @@ public class TrendingAndGradesTests
         Assert.Equal("Partial", grades[0].GetProperty("importStatus").GetString());
         Assert.False(grades[1].GetProperty("isExistingGrade").GetBoolean());
         Assert.Equal(2, grades[1].GetProperty("importedElements").GetInt32());
+        var minAboveMax = grades[1].GetProperty("elements").EnumerateArray().Single(e => e.GetProperty("elementName").GetString() == "Mn");
+        Assert.Equal("Warning", minAboveMax.GetProperty("importStatus").GetString());
         Assert.Equal(0.12, Convert.ToDouble(factory.Scalar("SELECT MaxValue FROM GradeChemistryLimit l JOIN Element e ON e.Id = l.ElementId WHERE l.GradeId = 1 AND e.Name = 'C'")), 5);
         Assert.Equal(1L, Convert.ToInt64(factory.Scalar("SELECT COUNT(*) FROM Element WHERE Name = 'Ni'")));
 
         var jobId = job.GetProperty("message").GetString();
-        var log = await client.GetAsync($"/api/grades/import-log/{jobId}");
-        Assert.Contains("negative value", await log.Content.ReadAsStringAsync());
+        var logFile = Path.Combine("Uploads", $"import_log_{jobId}.txt");
+        Assert.True(System.IO.File.Exists(logFile));
+        var log = await (await client.GetAsync($"/api/grades/import-log/{jobId}")).Content.ReadAsStringAsync();
+        Assert.Contains("Column G, element \"Mn\" was not imported due to negative value", log);
+        Assert.Contains("Column H, element \"Mn\" has Min value (0.95) greater than Max value (0.9)", log);
+        Assert.False(System.IO.File.Exists(logFile));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/grades/import-log/{jobId}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/grades/processing-status/{jobId}")).StatusCode);
     }

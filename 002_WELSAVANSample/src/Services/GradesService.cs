@@ -559,7 +559,7 @@ public class GradesService : IGradesService
                         {
                             elementDetail.ImportStatus = "Error";
                             elementDetail.ImportMessage = "Element not imported due to negative value";
-                            importLog.Add($"Row {processedRowCount}, grade name \"{gradeName}\" -> Warning: Column {GetColumnName(columnIndex)}, element \"{elementName}\" was not imported due to negative value -> element not imported");
+                            importLog.Add($"Row {processedRowCount}, grade name \"{gradeName}\" -> Warning: Column {GetColumnName(columnIndex + 1)}, element \"{elementName}\" was not imported due to negative value -> element not imported");
                             columnIndex += 2;
                             continue;
                         }
@@ -569,7 +569,7 @@ public class GradesService : IGradesService
                         {
                             elementDetail.ImportStatus = "Warning";
                             elementDetail.ImportMessage = $"Min value ({minFloat}) is greater than Max value ({maxFloat})";
-                            importLog.Add($"Row {processedRowCount}, grade name \"{gradeName}\" -> Warning: Column {GetColumnName(columnIndex + 1)}, element \"{elementName}\" has Min value ({minFloat}) greater than Max value ({maxFloat})");
+                            importLog.Add($"Row {processedRowCount}, grade name \"{gradeName}\" -> Warning: Column {GetColumnName(columnIndex + 2)}, element \"{elementName}\" has Min value ({minFloat}) greater than Max value ({maxFloat})");
                         }
 
                         // Check if element exists
@@ -658,7 +658,7 @@ public class GradesService : IGradesService
                             gradeInfo.Elements.Add(elementDetail);
                         }
 
-                        elementDetail.ImportStatus = "Success";
+                        elementDetail.ImportStatus ??= "Success";
                         importedElements++;
                         columnIndex += 2;
                     }
@@ -666,7 +666,7 @@ public class GradesService : IGradesService
                     {
                         // Any exception for one element, including a short row, is logged and the
                         // loop moves to the next pair. The grade then ends as "Partial".
-                        importLog.Add($"Row {processedRowCount}, grade name \"{gradeName}\" -> Error processing element at column {GetColumnName(columnIndex)}: {ex.Message}");
+                        importLog.Add($"Row {processedRowCount}, grade name \"{gradeName}\" -> Error processing element at column {GetColumnName(columnIndex + 1)}: {ex.Message}");
                         columnIndex += 2;
                     }
                 }
@@ -697,7 +697,7 @@ public class GradesService : IGradesService
             }
 
             // Save logfile
-            var fileName = $"import_log_{request.FileId}.txt";
+            var fileName = $"import_log_{jobId}.txt";
             var uploadsFolder = _appSettings.UploadsFolder ?? Path.Combine(Directory.GetCurrentDirectory(), "UploadedGrades");
             var filePathLog = Path.Combine(uploadsFolder, fileName);
             if (!IsInsideFolder(uploadsFolder, filePathLog))
@@ -750,7 +750,7 @@ public class GradesService : IGradesService
             {
                 try 
                 {
-                    var fileName = $"import_log_{request.FileId}.txt";
+                    var fileName = $"import_log_{jobId}.txt";
                     var uploadsFolder = _appSettings.UploadsFolder ?? Path.Combine(Directory.GetCurrentDirectory(), "UploadedGrades");
                     var filePathLog = Path.Combine(uploadsFolder, fileName);
                     if (IsInsideFolder(uploadsFolder, filePathLog) && File.Exists(filePathLog))
