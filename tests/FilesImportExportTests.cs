@@ -90,7 +90,11 @@ public class FilesImportExportTests
         var response = await client.PostAsJsonAsync("/Backend/Export", new { Method = "REPORT.ExportLines", FileName = "Default.xlsx" });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         using var workbook = new XLWorkbook(await response.Content.ReadAsStreamAsync());
-        Assert.Equal("WELSAVAN report", workbook.Worksheet(1).Cell(1, 1).GetString());
+        var sheet = workbook.Worksheet(1);
+        Assert.Equal("WELSAVAN report", sheet.Cell(1, 1).GetString());
+        Assert.Equal(new[] { "Id", "Name", "Area" }, sheet.Row(2).Cells(1, 3).Select(c => c.GetString()));
+        Assert.Equal(new[] { "Caster 1", "Casting" }, sheet.Row(3).Cells(2, 3).Select(c => c.GetString()));
+        Assert.Equal(Convert.ToInt32(factory.Scalar("SELECT COUNT(*) FROM Lines")) + 2, sheet.LastRowUsed().RowNumber());
 
         var outside = await client.PostAsJsonAsync("/Backend/Export", new { Method = "REPORT.ExportLines", FileName = "../appsettings.json" });
         Assert.Equal("Invalid file name", (await outside.Json()).GetProperty("errorMessage").GetString());
@@ -124,12 +128,18 @@ public class FilesImportExportTests
     }
 
     [Fact]
-    public async Task ExportExcelJSON_needs_a_columns_member()
+    public async Task ExportExcelJSON_writes_the_columns_and_rows_of_the_json()
     {
         var client = await factory.SignedIn();
+        await client.Execute("PLANT.InsertLine", ("Name", "Pickling 2"), ("Area", "Finishing"));
         var response = await client.PostAsJsonAsync("/Backend/ExportExcelJSON", new { Method = "PLANT.GetLinesJSON", FileName = "lines-json.xlsx" });
         using var workbook = new XLWorkbook(await response.Content.ReadAsStreamAsync());
-        Assert.Equal("data", workbook.Worksheet(1).Name);
+        var sheet = workbook.Worksheet("data");
+        Assert.Equal(new[] { "Id", "Name", "Area" }, sheet.Row(1).Cells(1, 3).Select(c => c.GetString()));
+        Assert.Equal(Convert.ToInt32(factory.Scalar("SELECT COUNT(*) FROM Lines")) + 1, sheet.LastRowUsed().RowNumber());
+        var added = sheet.RowsUsed().Single(r => r.Cell(2).GetString() == "Pickling 2");
+        Assert.Equal("Finishing", added.Cell(3).GetString());
+        Assert.Equal(Convert.ToDouble(factory.Scalar("SELECT Id FROM Lines WHERE Name = 'Pickling 2'")), added.Cell(1).GetDouble());
 
         var noJson = await client.PostAsJsonAsync("/Backend/ExportExcelJSON", new { Method = "PLANT.GetLines", FileName = "none.xlsx" });
         Assert.Equal(HttpStatusCode.BadRequest, noJson.StatusCode);

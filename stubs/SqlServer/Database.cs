@@ -5,10 +5,12 @@
 // parameters. The script's SELECTs are its result sets, typed from the columns' declared types, from an alias "Name::type", or else
 // from the values. A result set whose only column is RETURN_VALUE sets the return status, one
 // whose columns are named after OUTPUT parameters ("@Name") sets their values, and one
-// whose first column is named "_" is not sent. The functions raise_error(message),
-// read_file(path) and write_file(path, blob) are available to the scripts.
+// whose first column is named "_" is not sent. The functions raise_error(message) and
+// fill_workbook(template, result, rows) are available to the scripts.
 using System.Globalization;
+using System.Text.Json;
 using System.Text.RegularExpressions;
+using ClosedXML.Excel;
 using Microsoft.Data.Sqlite;
 
 namespace SqlServerStub;
@@ -140,11 +142,35 @@ public sealed class Database : IDisposable
         connection = new SqliteConnection("Data Source=:memory:");
         connection.Open();
         connection.CreateFunction<string, object>("raise_error", message => { raisedError = message; throw new InvalidOperationException(message); }, false);
-        connection.CreateFunction<string, byte[]>("read_file", path => File.ReadAllBytes(path), false);
-        connection.CreateFunction<string, byte[], long>("write_file", (path, content) => { File.WriteAllBytes(path, content); return content.Length; }, false);
+        connection.CreateFunction<string, string, string, long>("fill_workbook", FillWorkbook, false);
         using var command = connection.CreateCommand();
         command.CommandText = File.ReadAllText(Path.Combine(folder, "schema.sql"));
         command.ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// Saves a copy of the template workbook with the rows (a JSON array of arrays) written into
+    /// its first sheet, below the rows it holds. Returns the number of rows written.
+    /// </summary>
+    private static long FillWorkbook(string templatePath, string resultPath, string rows)
+    {
+        using var workbook = new XLWorkbook(templatePath);
+        var sheet = workbook.Worksheet(1);
+        var next = (sheet.LastRowUsed()?.RowNumber() ?? 0) + 1;
+        var array = JsonDocument.Parse(rows).RootElement;
+        foreach (var row in array.EnumerateArray())
+        {
+            var column = 1;
+            foreach (var value in row.EnumerateArray())
+            {
+                sheet.Cell(next, column++).Value = value.ValueKind == JsonValueKind.Number ? value.GetDouble() : value.ToString();
+            }
+
+            next++;
+        }
+
+        workbook.SaveAs(resultPath);
+        return array.GetArrayLength();
     }
 
     /// <summary>

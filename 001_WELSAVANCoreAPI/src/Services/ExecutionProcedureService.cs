@@ -221,7 +221,7 @@ namespace WELSAVAN.Core.API.Services
         /// <summary>
         /// JSON values of a request body become plain values; arrays and objects stay JSON text.
         /// </summary>
-        private static object ToPlainValue(object value)
+        internal static object ToPlainValue(object value)
         {
             if (value is not JsonElement element)
             {

@@ -228,15 +228,20 @@ namespace WELSAVAN.Core.API.Services
                     throw new Exception("Unable to download the file");
                 }
 
-                // The JSON result must have a member named "columns". Otherwise GetProperty
+                // The JSON result must have the members "columns" and "rows". Otherwise GetProperty
                 // throws, and the catch turns that into the error message.
                 var columnas = ((System.Text.Json.JsonElement)resultado).GetProperty("columns");
+                var table = new Table { Columns = columnas.EnumerateArray().Select(c => c.GetString()).ToList() };
+                foreach (var row in ((System.Text.Json.JsonElement)resultado).GetProperty("rows").EnumerateArray())
+                {
+                    table.Rows.Add(row.EnumerateObject().ToDictionary(p => p.Name, p => ExecutionProcedureService.ToPlainValue(p.Value)));
+                }
                 
                 using (XLWorkbook workbook = new XLWorkbook())
                 {
-                    // Only an empty "data" sheet is written here. No rows from the JSON result are
-                    // copied.
+                    // The "data" sheet holds the columns as its header row and each row under them.
                     var worksheet = workbook.Worksheets.Add("data");
+                    BuildSheet(worksheet, table);
                     
                     workbook.SaveAs(outputpath);
                     var stream = new MemoryStream(File.ReadAllBytes(outputpath));
