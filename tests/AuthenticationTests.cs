@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Hosting;
 namespace WELSAVAN.Tests;
 
 [Collection("api")]
@@ -85,8 +86,16 @@ public class AuthenticationTests
     }
 
     [Fact]
-    public async Task Windows_authentication_is_reported_disabled()
+    public async Task Windows_authentication_is_reported_disabled_and_when_on_its_401_offers_negotiate()
     {
         Assert.Equal("false", await factory.CreateClient().GetStringAsync("/Authentication/is-windows-auth-enabled"));
+
+        // Negotiate needs Kestrel's connection items, which the test server lacks.
+        using var windows = factory.WithWebHostBuilder(b => b.UseSetting("AppSettings:WindowsAuthenticationEnabled", "true"));
+        windows.UseKestrel(0);
+        windows.StartServer();
+        var response = await windows.CreateClient().PostAsync("/Authentication/authenticate/windows", null);
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        Assert.Equal("Negotiate", response.Headers.WwwAuthenticate.Single().Scheme);
     }
 }

@@ -42,9 +42,36 @@ public class StartTests
         var page = await client.GetAsync("/orders/5");
         Assert.Contains("WELSAVAN", await page.Content.ReadAsStringAsync());
         Assert.True(page.Headers.CacheControl.NoStore);
+        Assert.True((await client.GetAsync("/index.html")).Headers.CacheControl.NoStore);
 
         var json = await client.GetAsync("/Authentication/echoping");
         Assert.Null(json.Headers.CacheControl);
+    }
+
+    [Fact]
+    public async Task Request_logging_writes_the_request_its_body_the_response_and_the_elapsed_time()
+    {
+        using var logging = factory.WithWebHostBuilder(b => b
+            .UseSetting("AppSettings:EnableRequestResponseLogging", "true")
+            .UseSetting("AppSettings:LogEllapsedTime", "true"));
+        var client = logging.CreateClient();
+        var console = Console.Out;
+        var written = new StringWriter();
+        Console.SetOut(written);
+        try
+        {
+            await client.PostAsJsonAsync("/Authentication/authenticate", new { Username = "admin", Password = "logged-password" });
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        var lines = written.ToString().Split('\n');
+        Assert.Contains(lines, l => l.Contains("HTTP Request received POST /Authentication/authenticate"));
+        Assert.Contains(lines, l => l.Contains("HTTP Response for POST /Authentication/authenticate: 400"));
+        Assert.Contains(lines, l => l.Contains("HTTP Request completed POST /Authentication/authenticate"));
+        Assert.Contains(lines, l => l.Contains("HTTP POST /Authentication/authenticate responded 400"));
     }
 
     [Fact]

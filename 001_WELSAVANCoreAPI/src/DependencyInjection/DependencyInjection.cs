@@ -27,7 +27,8 @@ public static class DependencyInjection
             services.AddAuthentication()
                 .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, CustomAuthenticationHandler>("CustomScheme", options =>
                 {
-                    // Custom handler options configuration if needed
+                    // A request without credentials is answered with Negotiate's challenge.
+                    options.ForwardChallenge = NegotiateDefaults.AuthenticationScheme;
                 })
                 .AddJwtBearer("Bearer", options =>
                 {

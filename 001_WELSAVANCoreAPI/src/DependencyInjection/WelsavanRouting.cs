@@ -56,6 +56,9 @@ public static class WelsavanRouting
             app.UseExceptionHandler("/Error");
         }
 
+        // Before the static files, which answer /index.html themselves.
+        app.UseMiddleware<WELSAVAN.Core.API.Helpers.NoCacheHtmlMiddleware>();
+
         // The "post-test" environment runs without the client bundle, so static and SPA serving
         // are skipped.
         if (env.EnvironmentName != "post-test")
@@ -64,12 +67,25 @@ public static class WelsavanRouting
             app.UseSpaStaticFiles(new StaticFileOptions { ContentTypeProvider = contentTypeProvider });
         }
 
+        // Before routing, so it sees the requests that the endpoints and UseSpa answer.
+        app.UseSerilogRequestLogging(options =>
+        {
+            options.EnrichDiagnosticContext = (context, httpContext) =>
+            {
+                // The body can be read again only where RequestLoggingMiddleware has buffered it.
+                if (httpContext.Request.Body.CanSeek)
+                {
+                    httpContext.Request.Body.Position = 0;
+                    context.Set("RequestBody", new StreamReader(httpContext.Request.Body, leaveOpen: true).ReadToEnd());
+                }
+            };
+        });
+
         app.UseRouting();
         // The JWT middleware runs before Windows authentication, and both run after routing so
         // endpoint metadata is available.
         app.UseMiddleware<JwtMiddleware>();
         app.UseWindowsAuthenticationWelsavan(configuration);
-        app.UseMiddleware<WELSAVAN.Core.API.Helpers.NoCacheHtmlMiddleware>();
 
         app.UseEndpoints(x => x.MapControllers());
 
@@ -96,8 +112,7 @@ public static class WelsavanRouting
 
         if (env.EnvironmentName != "post-test")
         {
-            // UseSpa is a catch-all serving index.html, so everything registered after it is
-            // reached only for requests it passes on.
+            // UseSpa is a catch-all serving index.html, so it comes last.
             app.UseSpa(spa => {
                 spa.Options.SourcePath = "ClientApp";
                 if (env.IsDevelopment())
@@ -106,15 +121,6 @@ public static class WelsavanRouting
                 }
             });
         }
-
-        // Stream.ToString() records only the stream's type name, not the body contents.
-        app.UseSerilogRequestLogging(options =>
-        {
-            options.EnrichDiagnosticContext = (context, httpContext) =>
-            {
-                context.Set("RequestBody", httpContext.Request.Body.ToString());
-            };
-        });
 
         return app;
     }
