@@ -230,9 +230,10 @@ namespace WELSAVAN.Core.API.Services
 
                 // The JSON result must have the members "columns" and "rows". Otherwise GetProperty
                 // throws, and the catch turns that into the error message.
-                var columnas = ((System.Text.Json.JsonElement)resultado).GetProperty("columns");
+                var json = (System.Text.Json.JsonElement)resultado;
+                var columnas = json.GetProperty("columns");
                 var table = new Table { Columns = columnas.EnumerateArray().Select(c => c.GetString()).ToList() };
-                foreach (var row in ((System.Text.Json.JsonElement)resultado).GetProperty("rows").EnumerateArray())
+                foreach (var row in json.GetProperty("rows").EnumerateArray())
                 {
                     table.Rows.Add(row.EnumerateObject().ToDictionary(p => p.Name, p => ExecutionProcedureService.ToPlainValue(p.Value)));
                 }
