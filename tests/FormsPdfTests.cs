@@ -27,6 +27,8 @@ public class FormsPdfTests
         Assert.Contains("Checked before the first lift", text);
         Assert.Contains("Page 1", text);
         Assert.DoesNotContain("Header row", text);
+
+        Assert.Equal(HttpStatusCode.NotFound, (await factory.CreateClient().GetAsync("/pdf/999")).StatusCode);
     }
 
     [Fact]

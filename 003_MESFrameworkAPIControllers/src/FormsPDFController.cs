@@ -152,6 +152,12 @@ namespace MES.Framework.API.Controllers
                 }
             }
 
+            // An unknown form, or one whose rows are all placeholders, has nothing to print.
+            if (instances.Count == 0)
+            {
+                return NotFound();
+            }
+
             var firstInstance = instances[0];
             var layout = firstInstance.LayoutCode;
             var groupedBySection = instances.GroupBy(i => i.SectionName).Where(g => !string.IsNullOrWhiteSpace(g.Key));
