@@ -103,9 +103,9 @@ public class TrendingAndGradesTests
     public async Task Grades_import_workflow_writes_grades_and_limits_and_hands_out_the_log_once()
     {
         var client = await factory.SignedIn();
-        var csv = "GradeName,Comments,C_Max,C_Min,Ni_Max,Ni_Min,Mn_Max,Mn_Min\n"
-                + "DEMO-1010,Updated,0.12,0.07,0.5,0.2,-1,0\n"
-                + "T-NEW-1,Fresh,0.3,0.1,,,0.9,0.95\n";
+        var csv = "GradeName,Comments,C_Max,C_Min,Ni_Max,Ni_Min,Mn_Max,Mn_Min,Si_Max,Si_Min\n"
+                + "DEMO-1010,Updated,0.12,0.07,0.5,0.2,-1,0,0.4,abc\n"
+                + "T-NEW-1,Fresh,0.3,0.1,,,0.9,0.95,,\n";
         var upload = await (await client.PostAsync("/api/grades", File("grades.csv", csv))).Json();
         var fileId = upload.GetProperty("fileId").GetString();
 
@@ -131,6 +131,8 @@ public class TrendingAndGradesTests
         var log = await (await client.GetAsync($"/api/grades/import-log/{jobId}")).Content.ReadAsStringAsync();
         Assert.Contains("Column G, element \"Mn\" was not imported due to negative value", log);
         Assert.Contains("Column H, element \"Mn\" has Min value (0.95) greater than Max value (0.9)", log);
+        Assert.Contains("Column J, element \"Si\" has a value that is not a number -> element not imported", log);
+        Assert.Null(factory.Scalar("SELECT e.Id FROM GradeChemistryLimit l JOIN Element e ON e.Id = l.ElementId WHERE l.GradeId = 1 AND e.Name = 'Si'"));
         Assert.False(System.IO.File.Exists(logFile));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/grades/import-log/{jobId}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/grades/processing-status/{jobId}")).StatusCode);

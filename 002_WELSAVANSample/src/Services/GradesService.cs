@@ -542,10 +542,15 @@ public class GradesService : IGradesService
                             continue;
                         }
                         
-                        // The result of TryParse is ignored. A value that fails to parse becomes
-                        // 0, so it passes the negative check and is stored as 0.
-                        float.TryParse(maxValue, NumberStyles.Any, CultureInfo.InvariantCulture, out float maxFloat);
-                        float.TryParse(minValue, NumberStyles.Any, CultureInfo.InvariantCulture, out float minFloat);
+                        // A value that is not a number is logged, and the element is not imported.
+                        bool maxParsed = float.TryParse(maxValue, NumberStyles.Any, CultureInfo.InvariantCulture, out float maxFloat);
+                        bool minParsed = float.TryParse(minValue, NumberStyles.Any, CultureInfo.InvariantCulture, out float minFloat);
+                        if (!maxParsed || !minParsed)
+                        {
+                            importLog.Add($"Row {processedRowCount}, grade name \"{gradeName}\" -> Warning: Column {GetColumnName(columnIndex + (maxParsed ? 2 : 1))}, element \"{elementName}\" has a value that is not a number -> element not imported");
+                            columnIndex += 2;
+                            continue;
+                        }
 
                         var elementDetail = new ElementDetails 
                         { 
@@ -656,10 +661,11 @@ public class GradesService : IGradesService
                                 return;
                             }
                             gradeInfo.Elements.Add(elementDetail);
+                            // Only an element whose limit was saved counts as imported.
+                            elementDetail.ImportStatus ??= "Success";
+                            importedElements++;
                         }
 
-                        elementDetail.ImportStatus ??= "Success";
-                        importedElements++;
                         columnIndex += 2;
                     }
                     catch (Exception ex)
@@ -761,7 +767,7 @@ public class GradesService : IGradesService
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogWarning(ex, "Failed to delete import log file after failed process for fileId: {FileId}", request.FileId);
+                    _logger.LogWarning(ex, "Failed to delete import log file after failed process for job: {JobId}", jobId);
                 }
             }
         }
