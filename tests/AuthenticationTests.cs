@@ -91,11 +91,23 @@ public class AuthenticationTests
         Assert.Equal("false", await factory.CreateClient().GetStringAsync("/Authentication/is-windows-auth-enabled"));
 
         // Negotiate needs Kestrel's connection items, which the test server lacks.
-        using var windows = factory.WithWebHostBuilder(b => b.UseSetting("AppSettings:WindowsAuthenticationEnabled", "true"));
+        using var windows = factory.WithWebHostBuilder(b => b
+            .UseSetting("AppSettings:WindowsAuthenticationEnabled", "true")
+            .UseSetting("AppSettings:ApiClients:0", "http://client.test"));
         windows.UseKestrel(0);
         windows.StartServer();
-        var response = await windows.CreateClient().PostAsync("/Authentication/authenticate/windows", null);
+        var client = windows.CreateClient();
+        var response = await client.PostAsync("/Authentication/authenticate/windows", null);
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
         Assert.Equal("Negotiate", response.Headers.WwwAuthenticate.Single().Scheme);
+
+        // Credentialed cross-origin calls are answered for the listed client only.
+        foreach (var origin in new[] { "http://client.test", "http://elsewhere.test" })
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, "/Authentication/is-windows-auth-enabled");
+            request.Headers.Add("Origin", origin);
+            var answer = await client.SendAsync(request);
+            Assert.Equal(origin == "http://client.test", answer.Headers.TryGetValues("Access-Control-Allow-Origin", out var allowed) && allowed.Single() == origin);
+        }
     }
 }

@@ -125,6 +125,30 @@ public class FilesImportExportTests
         Assert.Equal("Casting", lines.Cell(2, 2).GetString());
         Assert.Equal("Area", workbook.Worksheet("Sheet 1").Cell(1, 1).GetString());
         Assert.Equal("admin", workbook.Worksheet("Sheet 3").Cell(2, 1).GetString());
+
+        var allColumns = new { Method = "REPORT.GetLineReport", FileName = "lines.xlsx", Sheets = new object[] { new { ResultSetIndex = 0, ShowAllColumns = true, Columns = new object[] { new { ColumnName = "NAME" } } } } };
+        using var all = new XLWorkbook(await (await client.PostAsJsonAsync("/Backend/ExportExcel", allColumns)).Content.ReadAsStreamAsync());
+        Assert.Equal(new[] { "Name", "Id", "Area", "" }, all.Worksheet(1).Row(1).Cells(1, 4).Select(c => c.GetString()));
+    }
+
+    [Fact]
+    public async Task Exports_of_one_file_name_at_once_each_answer_their_own_rows()
+    {
+        var client = await factory.SignedIn();
+        var areas = Enumerable.Range(0, 8).Select(i => i % 2 == 0 ? "Casting" : "Melt").ToList();
+        var responses = await Task.WhenAll(areas.Select(area => client.PostAsJsonAsync("/Backend/ExportExcel", new
+        {
+            Method = "PLANT.GetLines",
+            FileName = "same.xlsx",
+            Parameters = new[] { new { Name = "Area", Value = area } },
+            Sheets = new object[] { new { ResultSetIndex = 0, ShowAllColumns = true } }
+        })));
+        for (var i = 0; i < areas.Count; i++)
+        {
+            Assert.Equal(HttpStatusCode.OK, responses[i].StatusCode);
+            using var workbook = new XLWorkbook(await responses[i].Content.ReadAsStreamAsync());
+            Assert.All(workbook.Worksheet(1).RowsUsed().Skip(1), row => Assert.Equal(areas[i], row.Cell(3).GetString()));
+        }
     }
 
     [Fact]
@@ -153,21 +177,26 @@ public class FilesImportExportTests
     }
 
     [Fact]
-    public async Task GetAndRename_downloads_a_local_address_under_the_new_name()
+    public async Task GetAndRename_downloads_a_listed_origin_under_the_new_name_and_refuses_others()
     {
         await using var source = WebApplication.CreateBuilder().Build();
+        source.Urls.Add("http://127.0.0.1:0");
         source.Urls.Add("http://127.0.0.1:0");
         source.MapGet("/report.csv", () => Results.Text("a,b\n1,2"));
         source.MapGet("/missing.csv", () => Results.NotFound());
         await source.StartAsync();
+        var (listed, unlisted) = (source.Urls.First(), source.Urls.Last());
 
-        var client = factory.CreateClient();
-        var url = Uri.EscapeDataString(source.Urls.First() + "/report.csv");
+        using var app = factory.WithWebHostBuilder(b => b.UseSetting("AppSettings:DownloadOrigins:0", listed));
+        var client = app.CreateClient();
+        var url = Uri.EscapeDataString(listed + "/report.csv");
         var response = await client.GetAsync($"/files/GetAndRename?url={url}&newFilename=renamed.csv");
         Assert.Equal("renamed.csv", response.Content.Headers.ContentDisposition.FileName);
         Assert.Equal("a,b\n1,2", await response.Content.ReadAsStringAsync());
 
-        var missing = await client.GetAsync($"/files/GetAndRename?url={Uri.EscapeDataString(source.Urls.First() + "/missing.csv")}&newFilename=x.csv");
+        var missing = await client.GetAsync($"/files/GetAndRename?url={Uri.EscapeDataString(listed + "/missing.csv")}&newFilename=x.csv");
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+        var other = await client.GetAsync($"/files/GetAndRename?url={Uri.EscapeDataString(unlisted + "/report.csv")}&newFilename=x.csv");
+        Assert.Equal(HttpStatusCode.BadRequest, other.StatusCode);
     }
 }

@@ -49,7 +49,7 @@ public class StartTests
     }
 
     [Fact]
-    public async Task Request_logging_writes_the_request_its_body_the_response_and_the_elapsed_time()
+    public async Task Request_logging_writes_the_request_the_response_and_the_elapsed_time_but_no_password()
     {
         using var logging = factory.WithWebHostBuilder(b => b
             .UseSetting("AppSettings:EnableRequestResponseLogging", "true")
@@ -72,6 +72,7 @@ public class StartTests
         Assert.Contains(lines, l => l.Contains("HTTP Response for POST /Authentication/authenticate: 400"));
         Assert.Contains(lines, l => l.Contains("HTTP Request completed POST /Authentication/authenticate"));
         Assert.Contains(lines, l => l.Contains("HTTP POST /Authentication/authenticate responded 400"));
+        Assert.DoesNotContain("logged-password", written.ToString());
     }
 
     [Fact]

@@ -321,7 +321,7 @@ public class BackendController : ControllerBase
             // Read file to MemoryStream FIRST, before returning the IActionResult
             // This ensures the stream is completely independent and won't be disposed
             var memoryStream = new MemoryStream();
-            using (var fileStream = new FileStream(filePath, FileMode.Open))
+            using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 await fileStream.CopyToAsync(memoryStream);
             }

@@ -37,7 +37,15 @@ public class FileController : ControllerBase
             // Continue with original URL if decoding fails
         }
 
-        using var httpClient = new HttpClient();
+        // Only the origins that AppSettings:DownloadOrigins lists are fetched, and redirects are not
+        // followed, so a caller cannot reach other hosts through the server.
+        var allowedOrigins = _configuration.GetSection("AppSettings:DownloadOrigins").Get<string[]>() ?? new string[] { };
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !allowedOrigins.Contains(uri.GetLeftPart(UriPartial.Authority), StringComparer.OrdinalIgnoreCase))
+        {
+            return BadRequest();
+        }
+
+        using var httpClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
 
         if (!response.IsSuccessStatusCode)

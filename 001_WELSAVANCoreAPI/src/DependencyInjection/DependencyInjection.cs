@@ -41,7 +41,7 @@ public static class DependencyInjection
                         ValidateIssuerSigningKey = true,
                         ValidIssuer = "YourIssuer",
                         ValidAudience = "YourAudience",
-                        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes("YourSecretKey"))
+                        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(aAppSettings["Secret"]))
                     };
                 }).AddNegotiate();
 
@@ -60,7 +60,8 @@ public static class DependencyInjection
             app.UseAuthentication();
             app.UseAuthorization();
 
-            app.UseCors(x => x.SetIsOriginAllowed(_ => true).AllowAnyMethod().AllowAnyHeader().AllowCredentials());
+            // Only the client origins that AppSettings:ApiClients lists may call with credentials.
+            app.UseCors(x => x.WithOrigins(configuration.GetSection("AppSettings:ApiClients").Get<string[]>() ?? new string[] { }).AllowAnyMethod().AllowAnyHeader().AllowCredentials());
 
             return app; // Return the updated app
         }

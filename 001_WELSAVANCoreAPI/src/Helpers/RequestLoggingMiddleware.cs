@@ -47,8 +47,9 @@ public class RequestLoggingMiddleware
         // logs.
         if (_isRequestResponseLoggingEnabled && !IsBinaryTransferRequest(httpContext.Request))
         {
-            // Log incoming request
-            var requestBody = await ReadBodyFromRequest(httpContext.Request);
+            // Log incoming request; the bodies of sign-in and password requests carry credentials,
+            // so they are neither read nor written.
+            var requestBody = IsCredentialRequest(httpContext.Request) ? "[REDACTED]" : await ReadBodyFromRequest(httpContext.Request);
             var requestHeaders = GetFilteredHeaders(httpContext.Request.Headers);
 
             Log.Debug("HTTP Request received {Method} {Path} {QueryString} from {Host}",
@@ -71,14 +72,22 @@ public class RequestLoggingMiddleware
             {
                 httpContext.Response.Body = newResponseBody;
 
-                await _next(httpContext);
+                try
+                {
+                    await _next(httpContext);
+                }
+                finally
+                {
+                    // The original stream is put back even when a later handler throws.
+                    httpContext.Response.Body = originalResponseBody;
+                }
 
                 // Rewind before reading, and again before copying, since reading leaves the
                 // position at the end.
                 newResponseBody.Seek(0, SeekOrigin.Begin);
                 // This reader is not disposed, so the captured stream stays open for the copy
                 // below.
-                var responseBodyText = await new StreamReader(httpContext.Response.Body).ReadToEndAsync();
+                var responseBodyText = await new StreamReader(newResponseBody).ReadToEndAsync();
 
                 Log.Debug("HTTP Response for {Method} {Path}: {StatusCode} {ContentType}",
                     httpContext.Request.Method,
@@ -94,7 +103,7 @@ public class RequestLoggingMiddleware
                         httpContext.Request.Method,
                         httpContext.Request.Path.Value,
                         responseHeaders,
-                        responseBodyText);
+                        IsCredentialRequest(httpContext.Request) ? "[REDACTED]" : responseBodyText);
                 }
 
                 newResponseBody.Seek(0, SeekOrigin.Begin);
@@ -153,6 +162,11 @@ public class RequestLoggingMiddleware
     private static bool IsBinaryTransferRequest(HttpRequest request)
     {
         return request.Path.StartsWithSegments("/appReleases", StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static bool IsCredentialRequest(HttpRequest request)
+    {
+        return request.Path.StartsWithSegments("/Authentication", StringComparison.OrdinalIgnoreCase);
     }
 
     private static Dictionary<string, string> GetFilteredHeaders(IHeaderDictionary headers)

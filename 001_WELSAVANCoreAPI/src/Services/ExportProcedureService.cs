@@ -44,6 +44,9 @@ namespace WELSAVAN.Core.API.Services
                 var outputfolderPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), appSettings.DownloadsFolder);
                 logger.LogDebug("DownloadsFolder " + outputfolderPath);
                 var outputpath = CombineInFolder(outputfolderPath, string.IsNullOrEmpty(model.FileName) ? "Default.xlsx" : model.FileName);
+                // The result file has a name of its own, so exports of one file name at once do not
+                // share it; it is deleted once read back.
+                outputpath = Path.Combine(outputfolderPath, Guid.NewGuid().ToString("N") + Path.GetExtension(outputpath));
 
                 if (model.Parameters == null)
                 {
@@ -77,6 +80,7 @@ namespace WELSAVAN.Core.API.Services
                 // first row of the first table. That file is read back whole into memory.
                 var resultPath = result.Tables[0].Rows[0].GetValueOrDefault("ResultPath").ToString();
                 var stream = new MemoryStream(File.ReadAllBytes(resultPath));
+                File.Delete(outputpath);
 
                 response.ErrorMessage = null;
                 response.Stream = stream;
@@ -180,10 +184,12 @@ namespace WELSAVAN.Core.API.Services
                         }
                     }
 
-                    // The workbook goes to disk first and is then read back, so a later export
-                    // with the same file name overwrites it.
+                    // The workbook goes to disk first, under a name of its own so that exports of
+                    // one file name at once do not share it, and is read back and deleted.
+                    outputpath = Path.Combine(outputfolderPath, Guid.NewGuid().ToString("N") + Path.GetExtension(outputpath));
                     workbook.SaveAs(outputpath);
                     var stream = new MemoryStream(File.ReadAllBytes(outputpath));
+                    File.Delete(outputpath);
 
                     response.ErrorMessage = null;
                     response.Stream = stream;
@@ -244,8 +250,11 @@ namespace WELSAVAN.Core.API.Services
                     var worksheet = workbook.Worksheets.Add("data");
                     BuildSheet(worksheet, table);
                     
+                    // Written under a name of its own, as in Export, then read back and deleted.
+                    outputpath = Path.Combine(outputfolderPath, Guid.NewGuid().ToString("N") + Path.GetExtension(outputpath));
                     workbook.SaveAs(outputpath);
                     var stream = new MemoryStream(File.ReadAllBytes(outputpath));
+                    File.Delete(outputpath);
 
                     response.ErrorMessage = null;
                     response.Stream = stream;

@@ -67,27 +67,29 @@ namespace WELSAVAN.Core.API.Services.Cache
             // pressure; an empty result still counts as 1 so empty entries can be evicted too.
             int rows = response?.Tables?.Sum(t => t?.Rows?.Count ?? 0) ?? 0;
 
+            // Attribute rows + a measured byte size to the action this key belongs to (the
+            // {actionName}:... prefix). Measured once per entry — cached results are immutable.
+            // Written before Set, since the callback runs on another thread, possibly before Set returns.
+            var footprint = new EntryFootprint
+            {
+                ActionName = QueryCacheKey.TryGetActionName(key) ?? "(unknown)",
+                Rows = rows,
+                Bytes = MeasureBytes(response)
+            };
+            _footprints[key] = footprint;
+
             var options = new MemoryCacheEntryOptions()
                 .SetAbsoluteExpiration(ttl)
                 .SetSize(Math.Max(1, rows))
                 .RegisterPostEvictionCallback((evictedKey, _, _, _) =>
                 {
                     // This also fires on TTL expiry, capacity compaction, replacement and explicit
-                    // removal.
+                    // removal; only this entry's own footprint is removed, never a successor's.
                     if (evictedKey is string k)
-                        _footprints.TryRemove(k, out _);
+                        _footprints.TryRemove(new KeyValuePair<string, EntryFootprint>(k, footprint));
                 });
 
             _cache.Set(key, response, options);
-
-            // Attribute rows + a measured byte size to the action this key belongs to (the
-            // {actionName}:... prefix). Measured once per entry — cached results are immutable.
-            _footprints[key] = new EntryFootprint
-            {
-                ActionName = QueryCacheKey.TryGetActionName(key) ?? "(unknown)",
-                Rows = rows,
-                Bytes = MeasureBytes(response)
-            };
         }
 
         // Self-invalidation: bump the generation and drop the entries that are already

@@ -60,25 +60,28 @@ namespace WELSAVAN.Core.API.Services.Cache
                 .SetAbsoluteExpiration(ttl)
                 .SetSize(Math.Max(1, rows));
 
-            // An entry can also go because the process is short on memory; whoever evicted it, its
-            // footprint has to go too. Without this the per-action byte totals would only ever grow.
-            // A replaced entry is not gone: the footprint written below belongs to its successor.
-            options.RegisterPostEvictionCallback((evictedKey, _, reason, _) =>
-            {
-                if (reason != EvictionReason.Replaced && evictedKey is string evicted)
-                {
-                    _footprints.TryRemove(evicted, out _);
-                }
-            });
-
-            _cache.Set(key, response, options);
-
-            _footprints[key] = new EntryFootprint
+            // Written before the entry is stored, since the callback below runs on another thread
+            // and may run before Set returns (an entry refused for capacity).
+            EntryFootprint footprint = new EntryFootprint
             {
                 ActionName = QueryCacheKey.TryGetActionName(key) ?? "(unknown)",
                 Rows = rows,
                 Bytes = MeasureBytes(response)
             };
+            _footprints[key] = footprint;
+
+            // An entry can also go because the process is short on memory; whoever evicted it, its
+            // footprint has to go too. Without this the per-action byte totals would only ever grow.
+            // Only this entry's own footprint goes: a replaced entry's key already holds its successor's.
+            options.RegisterPostEvictionCallback((evictedKey, _, _, _) =>
+            {
+                if (evictedKey is string evicted)
+                {
+                    _footprints.TryRemove(new KeyValuePair<string, EntryFootprint>(evicted, footprint));
+                }
+            });
+
+            _cache.Set(key, response, options);
         }
 
         public long GetGeneration(string actionName)
