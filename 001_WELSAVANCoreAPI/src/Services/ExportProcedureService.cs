@@ -43,10 +43,7 @@ namespace WELSAVAN.Core.API.Services
 
                 var outputfolderPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), appSettings.DownloadsFolder);
                 logger.LogDebug("DownloadsFolder " + outputfolderPath);
-                var outputpath = CombineInFolder(outputfolderPath, string.IsNullOrEmpty(model.FileName) ? "Default.xlsx" : model.FileName);
-                // The result file has a name of its own, so exports of one file name at once do not
-                // share it; it is deleted once read back.
-                outputpath = Path.Combine(outputfolderPath, Guid.NewGuid().ToString("N") + Path.GetExtension(outputpath));
+                var outputpath = OwnFileInFolder(outputfolderPath, string.IsNullOrEmpty(model.FileName) ? "Default.xlsx" : model.FileName);
 
                 if (model.Parameters == null)
                 {
@@ -106,7 +103,7 @@ namespace WELSAVAN.Core.API.Services
             {
                 var outputfolderPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), appSettings.DownloadsFolder);
                 logger.LogDebug("DownloadsFolder " + outputfolderPath);
-                var outputpath = CombineInFolder(outputfolderPath, string.IsNullOrEmpty(model.FileName) ? "Default.xlsx" : model.FileName);
+                var outputpath = OwnFileInFolder(outputfolderPath, string.IsNullOrEmpty(model.FileName) ? "Default.xlsx" : model.FileName);
 
                 if (model.Parameters == null)
                 {
@@ -184,9 +181,8 @@ namespace WELSAVAN.Core.API.Services
                         }
                     }
 
-                    // The workbook goes to disk first, under a name of its own so that exports of
-                    // one file name at once do not share it, and is read back and deleted.
-                    outputpath = Path.Combine(outputfolderPath, Guid.NewGuid().ToString("N") + Path.GetExtension(outputpath));
+                    // The workbook goes to disk first, in this request's own file, and is read back
+                    // and deleted.
                     workbook.SaveAs(outputpath);
                     var stream = new MemoryStream(File.ReadAllBytes(outputpath));
                     File.Delete(outputpath);
@@ -213,7 +209,7 @@ namespace WELSAVAN.Core.API.Services
             {
                 var outputfolderPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), appSettings.DownloadsFolder);
                 logger.LogDebug("DownloadsFolder " + outputfolderPath);
-                var outputpath = CombineInFolder(outputfolderPath, string.IsNullOrEmpty(model.FileName) ? "Default.xlsx" : model.FileName);
+                var outputpath = OwnFileInFolder(outputfolderPath, string.IsNullOrEmpty(model.FileName) ? "Default.xlsx" : model.FileName);
 
                 if (model.Parameters == null)
                 {
@@ -250,8 +246,6 @@ namespace WELSAVAN.Core.API.Services
                     var worksheet = workbook.Worksheets.Add("data");
                     BuildSheet(worksheet, table);
                     
-                    // Written under a name of its own, as in Export, then read back and deleted.
-                    outputpath = Path.Combine(outputfolderPath, Guid.NewGuid().ToString("N") + Path.GetExtension(outputpath));
                     workbook.SaveAs(outputpath);
                     var stream = new MemoryStream(File.ReadAllBytes(outputpath));
                     File.Delete(outputpath);
@@ -286,6 +280,15 @@ namespace WELSAVAN.Core.API.Services
                 throw new Exception("Invalid file name");
             }
             return Path.Combine(folder, fileName);
+        }
+
+        /// <summary>
+        /// A file of the request's own in folder, with the extension of fileName once CombineInFolder
+        /// has checked it, so exports of one file name at once do not share a file.
+        /// </summary>
+        private static string OwnFileInFolder(string folder, string fileName)
+        {
+            return Path.Combine(folder, Guid.NewGuid().ToString("N") + Path.GetExtension(CombineInFolder(folder, fileName)));
         }
 
         private void BuildSheet(IXLWorksheet worksheet, Table table, ExportSheet exportSheet = null)
