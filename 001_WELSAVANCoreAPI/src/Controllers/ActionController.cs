@@ -31,7 +31,7 @@ public class ActionController : ControllerBase
         IExecutionService executionService,
         IExportService exportService,
         IImportService importService,
-        IActionDescriptorCollectionProvider actionDescriptorCollectionProvider, FileStorageService uploadFileService,
+        IActionDescriptorCollectionProvider actionDescriptorCollectionProvider, FileStorageService fileStorageService,
         IConfiguration configuration, IHubContext<RealTimeHub> hubContext,
         SpInvalidationService spInvalidationService, QueryCacheService? queryCache = null)
     {
@@ -41,7 +41,7 @@ public class ActionController : ControllerBase
         this.importService = importService;
         this.actionDescriptorCollectionProvider =
             actionDescriptorCollectionProvider; // Ensure this is not null in DI setup.
-        _fileStorageService = uploadFileService;
+        _fileStorageService = fileStorageService;
         _configuration = configuration;
         _hubContext = hubContext;
         _spInvalidationService = spInvalidationService;

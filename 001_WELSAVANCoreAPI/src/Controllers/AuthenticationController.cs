@@ -74,9 +74,9 @@ public class AuthenticationController : ControllerBase
         {
 
 
-            var username = User.Identity;
+            var identity = User.Identity;
 
-            var response = await userService.AuthenticateWithWindows(username);
+            var response = await userService.AuthenticateWithWindows(identity);
             if (response == null) return BadRequest(new ErrorResponse<string>("Could authenticate with Windows"));
 
             return Ok(response);

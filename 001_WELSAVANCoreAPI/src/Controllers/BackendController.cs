@@ -31,7 +31,7 @@ public class BackendController : ControllerBase
         IExportService exportService,
         IImportService importService,
         IActionDescriptorCollectionProvider actionDescriptorCollectionProvider,
-        FileStorageService uploadFileService,
+        FileStorageService fileStorageService,
         IConfiguration configuration,
         IHubContext<RealTimeHub> hubContext,
         SpInvalidationService spInvalidationService,
@@ -42,7 +42,7 @@ public class BackendController : ControllerBase
         this.exportService = exportService;
         this.importService = importService;
         this.actionDescriptorCollectionProvider = actionDescriptorCollectionProvider;
-        _fileStorageService = uploadFileService;
+        _fileStorageService = fileStorageService;
         _configuration = configuration;
         _hubContext = hubContext;
         _spInvalidationService = spInvalidationService;

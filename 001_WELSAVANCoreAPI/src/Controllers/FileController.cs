@@ -13,10 +13,10 @@ public class FileController : ControllerBase
     private readonly ILogger<FileController> _logger;
     private FileStorageService _fileStorageService;
 
-    public FileController(ILogger<FileController> logger, FileStorageService uploadFileService, IConfiguration configuration)
+    public FileController(ILogger<FileController> logger, FileStorageService fileStorageService, IConfiguration configuration)
     {
         _logger = logger;
-        _fileStorageService = uploadFileService;
+        _fileStorageService = fileStorageService;
         _configuration = configuration;
     }
 

@@ -18,9 +18,9 @@ public static class DependencyInjection
 {
     public static IServiceCollection AddWindowsAuthenticationServices(this IServiceCollection services, IConfiguration configuration)
     {
-        var aAppSettings = configuration.GetSection("AppSettings");
+        var appSettings = configuration.GetSection("AppSettings");
         bool isWindowsAuthenticationEnabled =
-            bool.Parse(aAppSettings["WindowsAuthenticationEnabled"] ?? "false");
+            bool.Parse(appSettings["WindowsAuthenticationEnabled"] ?? "false");
 
         if (isWindowsAuthenticationEnabled)
         {
@@ -41,7 +41,7 @@ public static class DependencyInjection
                         ValidateIssuerSigningKey = true,
                         ValidIssuer = "YourIssuer",
                         ValidAudience = "YourAudience",
-                        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(aAppSettings["Secret"]))
+                        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(appSettings["Secret"]))
                     };
                 }).AddNegotiate();
 

@@ -885,18 +885,18 @@ public class GradesService : IGradesService
             
             if (!File.Exists(demoFilePath))
             {
-                return Task.FromResult<(byte[] fileBytes, string fileName)?>(null);
+                return Task.FromResult<(byte[] FileContent, string FileName)?>(null);
             }
             
             var fileBytes = File.ReadAllBytes(demoFilePath);
             var fileName = Path.GetFileName(demoFilePath);
             
-            return Task.FromResult<(byte[] fileBytes, string fileName)?>((fileBytes, fileName));
+            return Task.FromResult<(byte[] FileContent, string FileName)?>((fileBytes, fileName));
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error reading demo file");
-            return Task.FromResult<(byte[] fileBytes, string fileName)?>(null);
+            return Task.FromResult<(byte[] FileContent, string FileName)?>(null);
         }
     }
 

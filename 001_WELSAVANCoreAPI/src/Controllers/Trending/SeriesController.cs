@@ -13,7 +13,7 @@ public class SeriesController : ControllerBase
     /// every returned timestamp, so callers and the database use time bases that differ by exactly
     /// this amount.
     /// </summary>
-    private const long StartTickOffset = 62135596800000L;
+    private const long UnixEpochOffsetMilliseconds = 62135596800000L;
 
     private readonly IConfiguration _configuration;
 
@@ -85,8 +85,8 @@ public class SeriesController : ControllerBase
             connection.Open();
             using var command = new SqlCommand(db + ".GetTrendingSeriesData", connection);
             command.Parameters.AddWithValue("@TagIds", string.Join(",", seriesRequest.TagIds.Select(z => z.ToString())));
-            command.Parameters.AddWithValue("@Start", seriesRequest.Start + StartTickOffset);
-            command.Parameters.AddWithValue("@End", seriesRequest.End + StartTickOffset);
+            command.Parameters.AddWithValue("@Start", seriesRequest.Start + UnixEpochOffsetMilliseconds);
+            command.Parameters.AddWithValue("@End", seriesRequest.End + UnixEpochOffsetMilliseconds);
             command.Parameters.AddWithValue("@SampleCount", seriesRequest.SampleCount);
             var aggregationMode = seriesRequest.AggregationMode ?? "avg";
             // An unknown mode falls back to "avg" silently instead of rejecting the request.
@@ -156,7 +156,7 @@ public class SeriesController : ControllerBase
 
                 if (index != -1)
                 {
-                    var timestamp = reader.GetInt64(timestampOrdinal) - StartTickOffset;
+                    var timestamp = reader.GetInt64(timestampOrdinal) - UnixEpochOffsetMilliseconds;
 
                     var isAnchor = reader.GetBoolean(isAnchorOrdinal);
                     // Anchor rows are still added to the series but do not count toward
@@ -173,7 +173,7 @@ public class SeriesController : ControllerBase
 
                     // Without a FirstTimestamp column, the row's own timestamp is used.
                     firstTimestampLists[index].Add(
-                        firstTimestampOrdinal >= 0 ? reader.GetInt64(firstTimestampOrdinal) - StartTickOffset : timestamp);
+                        firstTimestampOrdinal >= 0 ? reader.GetInt64(firstTimestampOrdinal) - UnixEpochOffsetMilliseconds : timestamp);
 
                     // SqlDataReader getters do no conversion, so Value must be a non-null
                     // single-precision column.
