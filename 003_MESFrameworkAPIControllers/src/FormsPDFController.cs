@@ -36,7 +36,7 @@ namespace MES.Framework.API.Controllers
         }
 
         [HttpGet("pdf/{formInstanceId}")]
-        public async Task<IActionResult> cranes(int formInstanceId)
+        public async Task<IActionResult> GetFormInstancePdf(int formInstanceId)
         {
             var response = _executionService.ExecuteWithoutUser(new ExecuteRequest
             {
@@ -65,17 +65,17 @@ namespace MES.Framework.API.Controllers
                             row.TryGetValue("SectionName", out var sectionName);
                             row.TryGetValue("OptionText", out var optionText);
 
-                            var sn = sectionName?.ToString() ?? string.Empty;
-                            var ot = optionText?.ToString() ?? string.Empty;
+                            var section = sectionName?.ToString() ?? string.Empty;
+                            var option = optionText?.ToString() ?? string.Empty;
 
-                            if (!optionsBySectionDict.ContainsKey(sn))
+                            if (!optionsBySectionDict.ContainsKey(section))
                             {
-                                optionsBySectionDict[sn] = new List<string>();
+                                optionsBySectionDict[section] = new List<string>();
                             }
 
-                            if (!optionsBySectionDict[sn].Contains(ot))
+                            if (!optionsBySectionDict[section].Contains(option))
                             {
-                                optionsBySectionDict[sn].Add(ot);
+                                optionsBySectionDict[section].Add(option);
                             }
                         }
                     }
@@ -103,47 +103,34 @@ namespace MES.Framework.API.Controllers
                             row.TryGetValue("FormInstanceComments", out var formInstanceCommentsLocal);
                             row.TryGetValue("SelectedOptionText", out var selectedOptionText);
 
-                            var qt = questionText?.ToString() ?? string.Empty;
-                            var pd = productionDate?.ToString() ?? string.Empty;
-                            var sh = shift?.ToString() ?? string.Empty;
-                            var cr = crew?.ToString() ?? string.Empty;
-                            var sn = sectionName?.ToString() ?? string.Empty;
-                            var an = assetName?.ToString() ?? string.Empty;
-                            var st = sectionTitle?.ToString() ?? string.Empty;
-                            var lp = layoutParameters?.ToString() ?? string.Empty;
-                            var ac = acceptable?.ToString() ?? string.Empty;
-                            var de = defective?.ToString() ?? string.Empty;
-                            var no = na?.ToString() ?? string.Empty;
-                            var lc = layoutCode?.ToString() ?? string.Empty;
-                            var co = comments?.ToString() ?? string.Empty;
-                            var fc = formInstanceCommentsLocal?.ToString() ?? string.Empty;
-                            var so = selectedOptionText?.ToString() ?? string.Empty;
+                            var section = sectionName?.ToString() ?? string.Empty;
+                            var rowFormInstanceComments = formInstanceCommentsLocal?.ToString() ?? string.Empty;
 
                             if (string.IsNullOrEmpty(formInstanceComments))
                             {
-                                formInstanceComments = fc;
+                                formInstanceComments = rowFormInstanceComments;
                             }
 
                             var instance = new FormInstance
                             {
-                                QuestionText = qt,
-                                ProductionDate = pd,
-                                Shift = sh,
-                                Crew = cr,
-                                SectionName = sn,
-                                AssetName = an,
-                                SectionTitle = st,
-                                LayoutParameters = lp,
-                                Acceptable = ac,
-                                Defective = de,
-                                NA = no,
-                                LayoutCode = lc,
-                                Comments = co,
-                                FormInstanceComments = fc,
-                                SelectedOptionText = so
+                                QuestionText = questionText?.ToString() ?? string.Empty,
+                                ProductionDate = productionDate?.ToString() ?? string.Empty,
+                                Shift = shift?.ToString() ?? string.Empty,
+                                Crew = crew?.ToString() ?? string.Empty,
+                                SectionName = section,
+                                AssetName = assetName?.ToString() ?? string.Empty,
+                                SectionTitle = sectionTitle?.ToString() ?? string.Empty,
+                                LayoutParameters = layoutParameters?.ToString() ?? string.Empty,
+                                Acceptable = acceptable?.ToString() ?? string.Empty,
+                                Defective = defective?.ToString() ?? string.Empty,
+                                NA = na?.ToString() ?? string.Empty,
+                                LayoutCode = layoutCode?.ToString() ?? string.Empty,
+                                Comments = comments?.ToString() ?? string.Empty,
+                                FormInstanceComments = rowFormInstanceComments,
+                                SelectedOptionText = selectedOptionText?.ToString() ?? string.Empty
                             };
 
-                            if (sn != "-")
+                            if (section != "-")
                             {
                                 instances.Add(instance);
                             }
