@@ -117,8 +117,7 @@ public class AuthenticationController : ControllerBase
     [HttpGet("is-windows-auth-enabled")]
     public IActionResult IsWindowsAuthEnabled()
     {
-        var isWindowsAuthEnabled = appSettings.Value.WindowsAuthenticationEnabled;
-        return Ok(isWindowsAuthEnabled);
+        return Ok(appSettings.Value.WindowsAuthenticationEnabled);
     }
 
     [Authorize]
@@ -126,7 +125,7 @@ public class AuthenticationController : ControllerBase
     [Route("echouser")]
     public IActionResult EchoUser()
     {
-        if ((User?)HttpContext.Items["User"] is null) return Unauthorized("Not authorized");
+        if (HttpContext.Items["User"] is null) return Unauthorized("Not authorized");
         return Ok(DateTime.Now);
     }
 
@@ -149,9 +148,7 @@ public class AuthenticationController : ControllerBase
         var user = (User?)HttpContext.Items["User"];
         if (user != null)
         {
-            var userFull = userService.GetById(user.Id);
-
-            return Ok(userFull);
+            return Ok(userService.GetById(user.Id));
         }
 
         return Unauthorized("Not authorized");

@@ -187,8 +187,7 @@ public class BackendController : ControllerBase
             ExportResponse response = exportService.Export(model, user);
             if (response.ErrorMessage == null)
             {
-                var fileName = model.FileName;
-                return File(response.Stream!, "application/force-download", fileName);
+                return File(response.Stream!, "application/force-download", model.FileName);
             }
             return BadRequest(new { ErrorMessage = response.ErrorMessage });
         }
@@ -215,8 +214,7 @@ public class BackendController : ControllerBase
             ExportResponse response = exportService.Export(model, user);
             if (response.ErrorMessage == null)
             {
-                var fileName = model.FileName;
-                return File(response.Stream!, "application/force-download", fileName);
+                return File(response.Stream!, "application/force-download", model.FileName);
             }
             return BadRequest(new { ErrorMessage = response.ErrorMessage });
         }
@@ -243,8 +241,7 @@ public class BackendController : ControllerBase
             ExportResponse response = exportService.ExportFromJSON(model, user);
             if (response.ErrorMessage == null)
             {
-                var fileName = model.FileName;
-                return File(response.Stream!, "application/force-download", fileName);
+                return File(response.Stream!, "application/force-download", model.FileName);
             }
             return BadRequest(new { ErrorMessage = response.ErrorMessage });
         }

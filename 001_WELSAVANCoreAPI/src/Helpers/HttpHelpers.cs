@@ -20,7 +20,7 @@ public static class HttpHelpers
         var host = request.Host.Host;
         var port = request.Host.Port ?? (scheme == "https" ? 443 : 80);
         var portSuffix = (port == 80 || port == 443) ? "" : $":{port}";
-        var pathBase = (string)request.PathBase;
+        string pathBase = request.PathBase;
         if (pathBase == "/") pathBase = "";
         return $"{scheme}://{host}{portSuffix}{pathBase}";
     }

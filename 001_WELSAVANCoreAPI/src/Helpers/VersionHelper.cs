@@ -10,8 +10,7 @@ public static class VersionHelper
         var attr = Assembly.GetExecutingAssembly()
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>();
         // Falls back to "Unknown" when the attribute is absent.
-        var version = attr?.InformationalVersion ?? "Unknown";
-        return version;
+        return attr?.InformationalVersion ?? "Unknown";
     }
 
     /// <summary>

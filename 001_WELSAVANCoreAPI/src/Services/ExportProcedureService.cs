@@ -138,8 +138,6 @@ namespace WELSAVAN.Core.API.Services
 
                     foreach (ExportSheet sheet in Sheets)
                     {
-                        IXLWorksheet worksheet = null;
-
                         // A sheet that points past the last result table is skipped and does not
                         // use up a sheet number.
                         if (result.Tables.Count() > sheet.ResultSetIndex)
@@ -150,7 +148,7 @@ namespace WELSAVAN.Core.API.Services
                             // Default names count only the sheets actually added. With one skipped
                             // sheet, the next unnamed sheet is "Sheet 2", not "Sheet 3".
                             var sheetName = string.IsNullOrEmpty(sheet.SheetName) ? $"Sheet {sheetIndex}" : sheet.SheetName;
-                            worksheet = workbook.Worksheets.Add(sheetName);
+                            var worksheet = workbook.Worksheets.Add(sheetName);
 
                             TablesProcessed.Add(sheet.ResultSetIndex);
                             BuildSheet(worksheet, table, sheet);
@@ -169,10 +167,8 @@ namespace WELSAVAN.Core.API.Services
                             if (!TablesProcessed.Exists(x => x == tableIndex))
                             {
                                 sheetIndex++;
-                                IXLWorksheet worksheet = null;
-
                                 var sheetName = $"Sheet {sheetIndex}";
-                                worksheet = workbook.Worksheets.Add(sheetName);
+                                var worksheet = workbook.Worksheets.Add(sheetName);
 
                                 BuildSheet(worksheet, table);
                             }

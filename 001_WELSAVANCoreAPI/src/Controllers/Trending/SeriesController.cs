@@ -72,13 +72,13 @@ public class SeriesController : ControllerBase
             var bandLists = new List<Band>[seriesRequest.TagIds.Length];
             // Stays null unless bands are fetched, so the response then carries null Bands rather
             // than empty arrays.
-            var bandResult = (Band[][]?)null;
+            Band[][]? bandResult = null;
             var firstTimestampLists = new List<long>[seriesRequest.TagIds.Length];
             var firstTimestampResult = new long[seriesRequest.TagIds.Length][];
             var bucketStatLists = new List<BucketStat>[seriesRequest.TagIds.Length];
             // Stays null unless bucket statistics are read, which makes BucketStats null in the
             // response.
-            var bucketStats = (BucketStat[][]?)null;
+            BucketStat[][]? bucketStats = null;
 
             using var connection = new SqlConnection(_configuration["ConnectionStrings:MES"]);
             var db = _configuration["AppSettings:IH_100020_DB_Path"];

@@ -30,7 +30,6 @@ public class CustomAuthenticationHandler : AuthenticationHandler<AuthenticationS
         }
 
         // Fall back to JWT authentication
-        var jwtAuthResult = await Context.AuthenticateAsync(JwtBearerDefaults.AuthenticationScheme);
-        return jwtAuthResult;
+        return await Context.AuthenticateAsync(JwtBearerDefaults.AuthenticationScheme);
     }
 }
